@@ -1,0 +1,16 @@
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using HarmonyLib;
+using UnityEngine;
+
+namespace SelfSortingStoragePLUS;
+
+/// <summary>
+/// Selects how scrap is treated after a team wipe.
+/// </summary>
+public enum TeamWipeScrapMode
+{
+    ExposeInternalStorage,
+    ProtectAll
+}
