@@ -2444,7 +2444,7 @@ namespace SelfSortingStoragePLUS.StandIns
         {
             try
             {
-                Patches info = original != null ? Harmony.GetPatchInfo(original) : null;
+                HarmonyLib.Patches info = original != null ? Harmony.GetPatchInfo(original) : null;
                 if (info == null)
                 {
                     SelfSortingStoragePLUS.Logger.LogInfo("[StandIns] Patches on " + label + ": none.");
