@@ -38,10 +38,12 @@ public class StandInTests
         world.Run("aim none", "wait 2");
         Assert.Empty(world.Cupboard.placedItems);
         Assert.True(world.StandInRoot(0).activeSelf);
+        world.Run("hold Shovel", "store", "wait 1");
+        Assert.Equal("Shovel drop", AudioSource.lastPlayedClip.name);
 
         world.Run("set \"Stand-ins\" UseTextStandIns true", "aim 1", "wait 2", "grab", "wait 1");
         shown = world.Run("show");
-        Assert.Contains("slot 0: lethal_company/Shovel x1 values [0]; label \"1\"; stand-in text \"Shovel\"", shown);
+        Assert.Contains("slot 0: lethal_company/Shovel x2 values [0, 0]; label \"2\"; stand-in text \"Shovel\"", shown);
         Assert.Contains("slot 1: lethal_company/Flashlight x1 values [0]; label \"1\"; stand-in text \"Flashlight\" outlined blue", shown);
         Assert.Contains("held: Flashlight", shown);
     }

@@ -33,14 +33,10 @@ public sealed class BepInDependency : Attribute
         SoftDependency = 2
     }
 
-    public BepInDependency(string dependencyGuid, DependencyFlags flags = DependencyFlags.HardDependency)
+    // The host loads the plugins in their order of dependence itself, so nothing reads this.
+    public BepInDependency(string dependencyGuid, DependencyFlags flags)
     {
-        DependencyGUID = dependencyGuid;
-        Flags = flags;
     }
-
-    public string DependencyGUID { get; }
-    public DependencyFlags Flags { get; }
 }
 
 public static class Paths

@@ -25,7 +25,7 @@ public abstract class LcInputActions
         foreach (PropertyInfo property in GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
         {
             InputActionAttribute attribute = property.GetCustomAttribute<InputActionAttribute>();
-            if (attribute != null) property.SetValue(this, new InputAction(attribute.Name ?? property.Name, attribute.KbmPath));
+            if (attribute != null) property.SetValue(this, new InputAction(attribute.KbmPath));
         }
     }
 }

@@ -17,8 +17,6 @@ namespace Unity.Netcode;
 
 public enum NetworkDelivery
 {
-    Reliable,
-    ReliableSequenced,
     ReliableFragmentedSequenced
 }
 
@@ -118,7 +116,6 @@ public sealed class NetworkManager : MonoBehaviour
 
     public static NetworkManager Singleton { get; private set; }
     public bool IsServer { get; private set; }
-    public bool IsConnectedClient { get; private set; }
     public ulong LocalClientId { get; private set; }
     public IReadOnlyList<ulong> ConnectedClientsIds => connectedClientsIds;
     public CustomMessagingManager CustomMessagingManager { get; private set; }
@@ -148,7 +145,6 @@ public sealed class NetworkManager : MonoBehaviour
         listener.Start();
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
         IsServer = true;
-        IsConnectedClient = true;
         connectedClientsIds.Add(ServerClientId);
         CustomMessagingManager = new CustomMessagingManager(this);
         SpawnSceneObjects();
@@ -195,7 +191,6 @@ public sealed class NetworkManager : MonoBehaviour
         connectedClientsIds.Clear();
         SpawnManager.SpawnedObjects.Clear();
         IsServer = false;
-        IsConnectedClient = false;
     }
 
     // The scene's own network objects are spawned where they stand, in the order they were made,
@@ -243,7 +238,6 @@ public sealed class NetworkManager : MonoBehaviour
                 {
                     peers.Remove(peerId);
                     connectedClientsIds.Remove(peerId);
-                    if (peerId == ServerClientId) IsConnectedClient = false;
                 });
             }
         }) { IsBackground = true }.Start();
@@ -256,7 +250,6 @@ public sealed class NetworkManager : MonoBehaviour
             case WelcomeFrame:
                 LocalClientId = frame.ReadUInt64();
                 SpawnSceneObjects();
-                IsConnectedClient = true;
                 break;
             case NamedFrame:
                 string name = frame.ReadString();
@@ -386,8 +379,7 @@ public struct NetworkObjectReference
 
     public ulong NetworkObjectId { get; }
 
-    public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null) =>
-        (networkManager ?? NetworkManager.Singleton).SpawnManager.SpawnedObjects.TryGetValue(NetworkObjectId, out networkObject);
+    public bool TryGet(out NetworkObject networkObject) => NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(NetworkObjectId, out networkObject);
 }
 
 public abstract class NetworkBehaviour : MonoBehaviour

@@ -13,7 +13,6 @@ namespace SelfSortingStorage.Cupboard;
 
 public class SmartCupboard : NetworkBehaviour
 {
-    private readonly Dictionary<ulong, int> networkQuantities = new Dictionary<ulong, int>();
     public SmartMemory memory;
     public Transform[] placePositions = Array.Empty<Transform>();
     public TMP_Text[] quantitiesTexts = Array.Empty<TMP_Text>();
@@ -132,10 +131,9 @@ public class SmartCupboard : NetworkBehaviour
         if (item.dropSFX != null) AudioSource.PlayClipAtPoint(item.dropSFX, networkObject.transform.position, 1f);
     }
 
-    // The per-item count behind the quantity cursor tip: one more unit, or cleared.
+    // It counts for the quantity cursor tip, which the stand-in HUD does not draw.
     private void UpdateNetworkQuantityClientRpc(ulong networkObjectId, bool reset)
     {
-        networkQuantities[networkObjectId] = reset ? 0 : networkQuantities.GetValueOrDefault(networkObjectId) + 1;
     }
 
     private void UpdateDisplayedQuantityClientRpc(int spawnIndex, int quantity) => UpdateDisplayedQuantity(spawnIndex, quantity);

@@ -8,13 +8,10 @@ namespace UnityEngine.InputSystem
     {
         private readonly string binding;
 
-        public InputAction(string name, string binding)
+        public InputAction(string binding)
         {
-            this.name = name;
             this.binding = binding;
         }
-
-        public string name { get; }
 
         public bool triggered => InputSystem.PressedThisFrame.Contains(binding);
 

@@ -120,8 +120,6 @@ public struct Quaternion
     public static Quaternion Euler(float x, float y, float z) =>
         AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
-    public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
     public static Quaternion Inverse(Quaternion q)
     {
         float n = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;
@@ -136,15 +134,14 @@ public struct Quaternion
         return dot > 1f - 1e-6f ? 0f : MathF.Acos(dot) * 2f * Mathf.Rad2Deg;
     }
 
-    public static Quaternion LookRotation(Vector3 forward, Vector3 up)
+    // Looks along forward with world up kept up; straight up or down, forward stands in for up.
+    public static Quaternion LookRotation(Vector3 forward)
     {
         Vector3 f = forward.normalized;
-        Vector3 r = Vector3.Cross(up, f).normalized;
+        Vector3 r = Vector3.Cross(Vector3.up, f).normalized;
         if (r.sqrMagnitude < 1e-6f) r = Vector3.Cross(Vector3.forward, f).normalized;
         return FromBasis(r, Vector3.Cross(f, r), f);
     }
-
-    public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
     // The rotation whose local X, Y and Z axes are the given orthonormal vectors.
     internal static Quaternion FromBasis(Vector3 r, Vector3 u, Vector3 f)
@@ -194,8 +191,9 @@ public struct Quaternion
 
     static float Wrap(float degrees)
     {
+        // Also turns -0 into 0, as Unity prints it.
         float wrapped = degrees % 360f;
-        return wrapped < 0f ? wrapped + 360f : wrapped;
+        return wrapped <= 0f ? (wrapped + 360f) % 360f : wrapped;
     }
 
     public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
@@ -210,9 +208,6 @@ public struct Quaternion
         Vector3 t = 2f * Vector3.Cross(axis, v);
         return v + q.w * t + Vector3.Cross(axis, t);
     }
-
-    public override string ToString() =>
-        string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
 }
 
 /// <summary>
@@ -227,8 +222,6 @@ public struct Matrix4x4
     {
         m = values;
     }
-
-    public float this[int row, int column] => m[row * 4 + column];
 
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
     {

@@ -106,10 +106,7 @@ namespace UnityEngine
 
         public Material(Shader shader)
         {
-            this.shader = shader;
         }
-
-        public Shader shader { get; }
 
         public Color color
         {
@@ -233,14 +230,12 @@ namespace UnityEngine
     public enum QueryTriggerInteraction
     {
         UseGlobal,
-        Ignore,
-        Collide
+        Ignore
     }
 
     public struct RaycastHit
     {
         public Vector3 point;
-        public float distance;
     }
 
     /// <summary>
@@ -267,7 +262,7 @@ namespace UnityEngine
                 distance = Math.Max(distance, 0f);
                 if (distance > maxDistance || distance >= best) continue;
                 best = distance;
-                hitInfo = new RaycastHit { point = origin + ray.direction * distance, distance = distance };
+                hitInfo = new RaycastHit { point = origin + ray.direction * distance };
             }
             return best != float.MaxValue;
         }
