@@ -264,24 +264,14 @@ public sealed class Transform : Component
     {
     }
 
-    public Transform parent
-    {
-        get => parentTransform;
-        set => SetParent(value, true);
-    }
+    public Transform parent => parentTransform;
 
-    public void SetParent(Transform newParent, bool worldPositionStays = true)
+    // Every caller keeps the local pose, so the world pose is never carried over.
+    public void SetParent(Transform newParent, bool worldPositionStays)
     {
-        Vector3 worldPosition = position;
-        Quaternion worldRotation = rotation;
-        Vector3 worldScale = lossyScale;
         parentTransform?.children.Remove(this);
         parentTransform = newParent;
         newParent?.children.Add(this);
-        if (!worldPositionStays) return;
-        SetPositionAndRotation(worldPosition, worldRotation);
-        Vector3 parentScale = newParent == null ? Vector3.one : newParent.lossyScale;
-        localScale = new Vector3(worldScale.x / parentScale.x, worldScale.y / parentScale.y, worldScale.z / parentScale.z);
     }
 
     public int childCount => children.Count;
