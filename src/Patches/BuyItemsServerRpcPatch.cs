@@ -322,6 +322,10 @@ internal static class BuyItemsServerRpcPatch
         {
             int quantity = quantitiesByIndex[itemIndex];
 
+            // Items that StoreData recorded are kept by the cupboard, so only the rest may fall
+            // back to delivery.
+            int unstored = quantity;
+
             try
             {
                 // Indices outside the shop list, or prefabs without a GrabbableObject, cannot be
@@ -404,6 +408,8 @@ internal static class BuyItemsServerRpcPatch
                         ref insertedAt,
                         false);
 
+                    unstored--;
+
                     // The first item decides the slot; its index becomes the spawn or stack target
                     // for the whole batch.
                     if (i == 0)
@@ -420,8 +426,13 @@ internal static class BuyItemsServerRpcPatch
                             $"[AutoStoreTerminalPurchases] Batch purchase for {terminalItem.itemName} " +
                             $"unexpectedly created another cupboard slot at index {insertedAt}.");
 
-                        // An item that took a separate slot is also queued for delivery.
-                        orderedItems.Add(itemIndex);
+                        // An item that took a separate slot is spawned there and no longer counts
+                        // toward the first slot's batch.
+                        SpawnItemMethod.Invoke(
+                            cupboard,
+                            new object[] { dataList[i], insertedAt, false });
+
+                        quantity--;
                     }
                 }
 
@@ -454,9 +465,9 @@ internal static class BuyItemsServerRpcPatch
                     $"[AutoStoreTerminalPurchases] Failed to store purchased " +
                     $"item index {itemIndex}: {exception}");
 
-                // On any failure the whole batch for this index falls back to delivery, including
-                // items that StoreData may already have recorded.
-                for (int i = 0; i < quantity; i++)
+                // On any failure the items of this index that StoreData did not record fall back
+                // to delivery.
+                for (int i = 0; i < unstored; i++)
                     orderedItems.Add(itemIndex);
             }
         }
