@@ -57,6 +57,8 @@ public class MultiplayerTests
 
             client.StandardInput.WriteLine("aim 1\nwait 3\nshow\nquit");
             RunUntil(() => client.HasExited);
+            // Waiting once more lets the last of the redirected output arrive.
+            client.WaitForExit();
             Assert.True(printed("stand-in model handed over, 1/1 parts visible, at (0.000, 0.000, 0.250)"));
             Assert.True(printed("real Shovel visible"));
             Assert.Equal("Shovel", world.Real(1).itemProperties.itemName);
