@@ -1,14 +1,7 @@
-using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
-using GameNetcodeStuff;
 using HarmonyLib;
-using Unity.Netcode;
-using UnityEngine;
-using UnityEngine.InputSystem.UI;
 using SelfSortingStoragePLUS.StandIns;
-using System;
-using System.Reflection.Emit;
 using BepInEx.Logging;
 
 namespace SelfSortingStoragePLUS;

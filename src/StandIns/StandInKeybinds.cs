@@ -1,6 +1,5 @@
 using System;
 using LethalCompanyInputUtils.Api;
-using UnityEngine;
 using UnityEngine.InputSystem;
 
 namespace SelfSortingStoragePLUS.StandIns;

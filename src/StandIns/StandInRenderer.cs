@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SelfSortingStorage.Cupboard;
 using TMPro;
 using UnityEngine;
 

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using SelfSortingStorage.Cupboard;
-using TMPro;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace SelfSortingStoragePLUS.StandIns;
 

@@ -46,11 +46,3 @@ namespace UnityEngine.InputSystem
         }
     }
 }
-
-namespace UnityEngine.InputSystem.UI
-{
-    // The plugin imports this namespace without naming a type from it; this module stands in for it.
-    public class InputSystemUIInputModule : Behaviour
-    {
-    }
-}
