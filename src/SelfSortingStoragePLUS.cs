@@ -55,7 +55,7 @@ public class SelfSortingStoragePLUS : BaseUnityPlugin
             "Enable to get information logging on different stages of the patch.");
         // Keybinds are set up before patching, as LethalCompanyInputUtils expects its actions to
         // be registered during plugin load.
-        global::SelfSortingStoragePLUS.StandIns.StandInKeybinds.Initialize();
+        StandInKeybinds.Initialize();
         Patch();
 
         Logger.LogInfo($"{MyPluginInfo.PLUGIN_GUID} v{MyPluginInfo.PLUGIN_VERSION} has loaded!");
@@ -95,7 +95,7 @@ public class SelfSortingStoragePLUS : BaseUnityPlugin
         {
             if (VerboseLogging.Value)
             {
-                Logger.LogInfo($"[AutoStoreMoons] Ship is in orbit or leaving. Using normal dropship storage.");
+                Logger.LogInfo("[AutoStoreMoons] Ship is in orbit or leaving. Using normal dropship storage.");
             }
 
             return false;
@@ -106,7 +106,7 @@ public class SelfSortingStoragePLUS : BaseUnityPlugin
         {
             if (VerboseLogging.Value)
             {
-                Logger.LogInfo($"[AutoStoreMoons] Could not determine the current moon. Using normal dropship storage.");
+                Logger.LogInfo("[AutoStoreMoons] Could not determine the current moon. Using normal dropship storage.");
             }
 
             return false;

@@ -462,7 +462,7 @@ internal static class BuyItemsServerRpcPatch
             catch (Exception exception)
             {
                 SelfSortingStoragePLUS.Logger.LogError(
-                    $"[AutoStoreTerminalPurchases] Failed to store purchased " +
+                    "[AutoStoreTerminalPurchases] Failed to store purchased " +
                     $"item index {itemIndex}: {exception}");
 
                 // On any failure the items of this index that StoreData did not record fall back
@@ -485,10 +485,8 @@ internal static class BuyItemsServerRpcPatch
         if (PlacedItemsField == null)
             return;
 
-        var rawPlacedItems = PlacedItemsField.GetValue(cupboard);
-
         var placedItems =
-            rawPlacedItems as Dictionary<int, GrabbableObject>;
+            PlacedItemsField.GetValue(cupboard) as Dictionary<int, GrabbableObject>;
 
         if (placedItems == null)
             return;
@@ -542,10 +540,8 @@ internal static class BuyItemsServerRpcPatch
 
             if (itemListField != null)
             {
-                object? rawItemList = itemListField.GetValue(cupboard.memory);
-
                 var itemList =
-                    rawItemList as List<List<SmartMemory.Data>>;
+                    itemListField.GetValue(cupboard.memory) as List<List<SmartMemory.Data>>;
 
                 if (itemList != null &&
                     itemList.Count > 0 &&

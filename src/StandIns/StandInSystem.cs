@@ -1692,7 +1692,7 @@ namespace SelfSortingStoragePLUS.StandIns
                             TryMaterialize(cupboard, cup, slot, data, now);
                             // NextReconcile is set to now so the new item is picked up and
                             // published next frame.
-                            cup.NextReconcile = now; // poll the new item next frame
+                            cup.NextReconcile = now;
                         }
                         else if (!wantsReal && hasReal && item != null && !loading)
                         {

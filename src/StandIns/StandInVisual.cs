@@ -120,7 +120,7 @@ internal static class StandInVisual
 
             // Placement runs after all parts exist; the pose, when known, then overrides the
             // computed root placement.
-            PlaceLikeSelfSortingStorage(root, parent, item, hasPose ? (PoseOverride?)effectivePose : null);
+            PlaceLikeSelfSortingStorage(root, parent, item, hasPose ? effectivePose : null);
             if (asText) StandInSystem.AttachText(standIn, item, cupboard, parent);
 
             // Without a known pose and outside text mode, the stand-in stays hidden.
