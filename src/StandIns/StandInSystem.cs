@@ -1464,11 +1464,11 @@ namespace SelfSortingStoragePLUS.StandIns
 
         // "slot|id\u001Eposition,rotation(4),scale\u001Eparentquat(4)[\u001Eparts...]"
         // Each extra part is "path<US>visible<US>position,rotation(4),scale".
-        static string EncodePose(string id, PoseOverride pose)
+        static string EncodePose(string key, PoseOverride pose)
         {
             StringBuilder sb = new StringBuilder();
-            // The first record holds the whole pose key "slot|id", despite the name id here.
-            sb.Append(id).Append(RecordSeparator);
+            // The first record holds the whole pose key "slot|id".
+            sb.Append(key).Append(RecordSeparator);
             sb.Append(EncodeTransform(pose.Position, pose.Rotation, pose.Scale)).Append(RecordSeparator);
             sb.Append(F(pose.ParentRotation.x) + "," + F(pose.ParentRotation.y) + "," + F(pose.ParentRotation.z) + "," + F(pose.ParentRotation.w));
             if (pose.Parts != null)
@@ -1482,9 +1482,9 @@ namespace SelfSortingStoragePLUS.StandIns
             return sb.ToString();
         }
 
-        static bool TryDecodePose(string payload, out string id, out PoseOverride pose)
+        static bool TryDecodePose(string payload, out string key, out PoseOverride pose)
         {
-            id = string.Empty;
+            key = string.Empty;
             pose = default;
             string[] parts = payload.Split(RecordSeparator);
             if (parts.Length < 3) return false;
@@ -1504,7 +1504,7 @@ namespace SelfSortingStoragePLUS.StandIns
                 if (!TryParseTransform(f[2], out Vector3 ppos, out Quaternion prot, out Vector3 pscale)) continue;
                 partList.Add(new PartPose(f[0], f[1] == "1", ppos, prot, pscale));
             }
-            id = parts[0];
+            key = parts[0];
             pose = new PoseOverride(pos, rot, scale, new Quaternion(px, py, pz, pw), partList.ToArray());
             return true;
         }
@@ -1532,7 +1532,7 @@ namespace SelfSortingStoragePLUS.StandIns
             try
             {
                 reader.ReadValueSafe(out string payload);
-                if (TryDecodePose(payload, out string id, out PoseOverride pose)) SetPoseOverride(id, pose, false);
+                if (TryDecodePose(payload, out string key, out PoseOverride pose)) SetPoseOverride(key, pose, false);
             }
             catch (Exception e)
             {

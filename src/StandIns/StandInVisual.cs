@@ -81,10 +81,10 @@ internal static class StandInVisual
             Matrix4x4 toRootSpace = prefabRoot.worldToLocalMatrix;
             foreach (PartSource source in sources)
             {
-                Matrix4x4 pose2 = toRootSpace * source.Transform.localToWorldMatrix;
-                Vector3 localPosition = pose2.GetColumn(3);
-                Quaternion localRotation = pose2.rotation;
-                Vector3 localScale = pose2.lossyScale;
+                Matrix4x4 sourcePose = toRootSpace * source.Transform.localToWorldMatrix;
+                Vector3 localPosition = sourcePose.GetColumn(3);
+                Quaternion localRotation = sourcePose.rotation;
+                Vector3 localScale = sourcePose.lossyScale;
                 bool visible = source.DefaultVisible;
                 PartPose learned;
                 if (partPoses != null && partPoses.TryGetValue(source.Path, out learned))
