@@ -502,7 +502,7 @@ namespace SelfSortingStoragePLUS.StandIns
             // A drop sound plays only when a unit arrives, meaning the slot was empty or its
             // quantity went up. It stays quiet for the first 6 s after the cup is made, so the
             // first burst of full state from the host makes no noise.
-            if (standIn != null && !state.Real && (!old.Valid || state.Quantity > old.Quantity) && Time.unscaledTime - cup.CreatedAt > 6f)
+            if (standIn != null && !state.Real && (!old.Valid || state.Quantity > old.Quantity) && Time.unscaledTime - cup.CreatedAt > QuietSecondsAfterSpawn)
             {
                 PlayDropSound(state.Id, standIn.Root.transform.position);
             }
@@ -2662,9 +2662,9 @@ namespace SelfSortingStoragePLUS.StandIns
                 c = new Vector3(0f, s.y * 0.5f, 0f);
             }
             standIn.TextBoxCenter = new Vector3(c.x, c.y, 0f);
-            // 8 cm of padding is added on each axis, and the box is 12 cm deep for aiming and for
+            // 4 cm of padding is added on each side, and the box is 12 cm deep for aiming and for
             // the item's collider.
-            standIn.TextBoxSize = new Vector3(s.x + 0.08f, s.y + 0.08f, 0.12f);
+            standIn.TextBoxSize = new Vector3(s.x + 2f * TextBoxPadding, s.y + 2f * TextBoxPadding, TextBoxDepth);
             standIn.TextBoxReady = true;
         }
 
