@@ -227,11 +227,11 @@ internal static class BuyItemsServerRpcPatch
             __instance.orderedItemsFromTerminal,
             boughtItems);
 
-        int storedDropshipItems =
+        int deliveredItems =
             __instance.orderedItemsFromTerminal.Count - dropshipCountBefore;
 
         // Items not re-appended were stored. Example: 5 bought, 2 re-appended gives 3 stored.
-        int storedItems = addedCount - storedDropshipItems;
+        int storedItems = addedCount - deliveredItems;
 
         // The game incremented this counter in LoadNewNodeIfAffordable().
         // AutoStore'd items do not belong in the dropship delivery

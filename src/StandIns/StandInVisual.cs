@@ -262,7 +262,7 @@ internal static class StandInVisual
         // Renderers listed only at LOD levels above 0 are the simplified
         // copies and are skipped; anything not in an LODGroup is kept.
         HashSet<Renderer> detailLevel0 = new HashSet<Renderer>();
-        HashSet<Renderer> inAnyLodGroup = new HashSet<Renderer>();
+        HashSet<Renderer> lowerDetailLevels = new HashSet<Renderer>();
         foreach (LODGroup group in prefab.GetComponentsInChildren<LODGroup>(true))
         {
             LOD[] lods = group.GetLODs();
@@ -273,13 +273,13 @@ internal static class StandInVisual
             {
                 if (r == null) continue;
                 if (lev == 0) detailLevel0.Add(r);
-                else inAnyLodGroup.Add(r);
+                else lowerDetailLevels.Add(r);
             }
         }
 
         foreach (MeshRenderer renderer in prefab.GetComponentsInChildren<MeshRenderer>(true))
         {
-            if (inAnyLodGroup.Contains(renderer) && !detailLevel0.Contains(renderer)) continue;
+            if (lowerDetailLevels.Contains(renderer) && !detailLevel0.Contains(renderer)) continue;
 
             MeshFilter filter = renderer.GetComponent<MeshFilter>();
             // Renderers without a mesh, or with an empty one, are dropped because they give
@@ -293,7 +293,7 @@ internal static class StandInVisual
 
         foreach (SkinnedMeshRenderer renderer in prefab.GetComponentsInChildren<SkinnedMeshRenderer>(true))
         {
-            if (inAnyLodGroup.Contains(renderer) && !detailLevel0.Contains(renderer)) continue;
+            if (lowerDetailLevels.Contains(renderer) && !detailLevel0.Contains(renderer)) continue;
             if (renderer.sharedMesh == null || renderer.sharedMesh.vertexCount == 0) continue;
 
             parts.Add(new PartSource(renderer.transform, renderer.sharedMesh, renderer.sharedMaterials,
